@@ -118,11 +118,11 @@ namespace AcheckPalette
         private static void ReloadFromWatcher()
         {
             // Collapses bursts of events that arrive within 150 ms, since one save can raise
-            // several Changed events. The first can come before the data is written, so the
-            // reload waits those 150 ms out before it reads.
+            // several Changed events; a burst produces only one reload. The first event can come
+            // before the data is written, so the reload waits those 150 ms out before it reads.
             if ((DateTime.Now - _lastLoad).TotalMilliseconds < 150) return;
-            _lastLoad = DateTime.Now;
             Thread.Sleep(150);
+            _lastLoad = DateTime.Now;
             PreviewCanvas c = _canvas;
             if (c == null || c.IsDisposed || !c.IsHandleCreated) return;
             try

@@ -240,13 +240,13 @@ namespace AcheckPalette
                 FileSystemEventHandler handler = (s, e) =>
                 {
                     // The watcher usually raises several events for one save. Events within 150 ms
-                    // of the last handled one are dropped. The first can come before the data is
-                    // written, so the reload waits those 150 ms out before it reads. The handler
-                    // runs on a worker thread, hence the BeginInvoke.
+                    // of the last handled one are dropped, so one save means one reload. The first
+                    // can come before the data is written, so the reload waits those 150 ms out
+                    // before it reads. The handler runs on a worker thread, hence the BeginInvoke.
                     if ((DateTime.Now - _last).TotalMilliseconds < 150d)
                         return;
-                    _last = DateTime.Now;
                     Thread.Sleep(150);
+                    _last = DateTime.Now;
                     if (IsDisposed || !IsHandleCreated)
                         return;
                     try
