@@ -33,15 +33,24 @@ namespace AcheckPalette.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Dwg));
             var ready = new ManualResetEventSlim();
+            Exception failed = null;
             var ui = new Thread(() =>
             {
-                _host = new Host(typeof(AcPalette).Assembly, Dwg);
-                _host.Shown += (s, e) => ready.Set();
-                Application.Run(_host);
+                try
+                {
+                    _host = new Host(typeof(AcPalette).Assembly, Dwg);
+                    _host.Shown += (s, e) => ready.Set();
+                    Application.Run(_host);
+                }
+                catch (Exception ex)
+                {
+                    failed = ex;
+                }
+                ready.Set();
             }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
-            Assert.True(ready.Wait(30000), "the host window did not show");
+            Assert.True(ready.Wait(30000) && failed == null, "the host window did not show: " + failed);
         }
 
         public T Ui<T>(Func<T> f)

@@ -32,11 +32,11 @@ namespace AcheckPalette.Tests
             return _cad.Palette("Acheck");
         }
 
-        /// <summary>Writes the report; a pause first, as the tab's watcher takes one save in 150 ms.</summary>
+        /// <summary>Writes the report and waits out the reload that the watcher makes of it 150 ms later.</summary>
         private static void Report(params string[] lines)
         {
-            Thread.Sleep(200);
             File.WriteAllLines(AcheckPaths.Report, lines);
+            Thread.Sleep(400);
         }
 
         private ComboBox Units(Form palette)

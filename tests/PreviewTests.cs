@@ -34,11 +34,11 @@ namespace AcheckPalette.Tests
             return Cad.Extent(_cad.Snap(Canvas()), color);
         }
 
-        /// <summary>Writes the preview export; a pause first, as the palette's watcher takes one save in 150 ms.</summary>
+        /// <summary>Writes the preview export and waits out the reload that the watcher makes of it 150 ms later.</summary>
         private static void Export(params string[] lines)
         {
-            Thread.Sleep(200);
             File.WriteAllLines(AcheckPaths.Preview, lines);
+            Thread.Sleep(400);
         }
 
         private static string[] Square(int at)
