@@ -135,12 +135,8 @@ namespace AutoCADStandIn
         {
             if (result == null)
                 return "nil";
-            string[] values = result.AsArray()
-                .Select(v => v.TypeCode == (int)LispDataType.T_atom ? "T"
-                    : v.TypeCode == (int)LispDataType.Text ? "\"" + v.Value + "\""
-                    : Convert.ToString(v.Value))
-                .ToArray();
-            return values.Length == 1 ? values[0] : "(" + string.Join(" ", values) + ")";
+            TypedValue value = result.AsArray()[0];
+            return value.TypeCode == (int)LispDataType.T_atom ? "T" : "\"" + value.Value + "\"";
         }
 
         private void Append(string text)
