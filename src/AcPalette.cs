@@ -100,10 +100,10 @@ namespace AcheckPalette
                                     | NotifyFilters.Size
                                     | NotifyFilters.LastWrite;
                 _watch.EnableRaisingEvents = true;
-                // Runs on a thread-pool thread, not the UI thread.
+                // Runs on a thread-pool thread, not the UI thread. Each event restarts the timer.
                 FileSystemEventHandler handler = delegate
                 {
-                    ReloadFromWatcher();
+                    _reload.Change(150, Timeout.Infinite);
                 };
                 // Renamed is not subscribed, so a file moved into place by rename raises no
                 // reload.
@@ -113,16 +113,12 @@ namespace AcheckPalette
             catch (Exception ex) { Log("StartWatcher", ex); }
         }
 
-        private static DateTime _lastLoad = DateTime.MinValue;
+        // Collapses bursts of events, since one save can raise several Changed events: the reload
+        // runs once the file has had no event for 150 ms, so it reads what the last write left.
+        private static readonly Timer _reload = new Timer(delegate { ReloadFromWatcher(); });
 
         private static void ReloadFromWatcher()
         {
-            // Collapses bursts of events that arrive within 150 ms, since one save can raise
-            // several Changed events; a burst produces only one reload. The first event can come
-            // before the data is written, so the reload waits those 150 ms out before it reads.
-            if ((DateTime.Now - _lastLoad).TotalMilliseconds < 150) return;
-            Thread.Sleep(150);
-            _lastLoad = DateTime.Now;
             PreviewCanvas c = _canvas;
             if (c == null || c.IsDisposed || !c.IsHandleCreated) return;
             try

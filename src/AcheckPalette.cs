@@ -82,7 +82,7 @@ namespace AcheckPalette
         private int _bndIdx = -1;
         private readonly List<string> _nm = new List<string>();
         private readonly List<double> _m2 = new List<double>();
-        private DateTime _last = DateTime.MinValue;
+        private System.Threading.Timer _reload;
 
         public SummaryControl()
         {
@@ -237,16 +237,11 @@ namespace AcheckPalette
                     EnableRaisingEvents = true
                 };
 
-                FileSystemEventHandler handler = (s, e) =>
+                // The watcher usually raises several events for one save. Each restarts the timer,
+                // so one save means one reload, 150 ms after its last event. The timer runs on a
+                // worker thread, hence the BeginInvoke.
+                _reload = new System.Threading.Timer(_ =>
                 {
-                    // The watcher usually raises several events for one save. Events within 150 ms
-                    // of the last handled one are dropped, so one save means one reload. The first
-                    // can come before the data is written, so the reload waits those 150 ms out
-                    // before it reads. The handler runs on a worker thread, hence the BeginInvoke.
-                    if ((DateTime.Now - _last).TotalMilliseconds < 150d)
-                        return;
-                    Thread.Sleep(150);
-                    _last = DateTime.Now;
                     if (IsDisposed || !IsHandleCreated)
                         return;
                     try
@@ -256,7 +251,8 @@ namespace AcheckPalette
                     catch
                     {
                     }
-                };
+                });
+                FileSystemEventHandler handler = (s, e) => _reload.Change(150, Timeout.Infinite);
                 _w.Changed += handler;
                 _w.Created += handler;
             }

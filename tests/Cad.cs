@@ -127,6 +127,18 @@ namespace AcheckPalette.Tests
             return right < 0 ? Rectangle.Empty : Rectangle.FromLTRB(left, top, right + 1, bottom + 1);
         }
 
+        /// <summary>Saves the lines as a writer that flushes the first half, then the rest 200 ms later.</summary>
+        public static void SaveInTwoWrites(string path, string[] lines)
+        {
+            using (var w = new StreamWriter(path))
+            {
+                w.Write(string.Join("\n", lines.Take(lines.Length / 2)) + "\n");
+                w.Flush();
+                Thread.Sleep(200);
+                w.Write(string.Join("\n", lines.Skip(lines.Length / 2)) + "\n");
+            }
+        }
+
         public static void Until(Func<bool> done, string what)
         {
             for (int i = 0; i < 100 && !done(); i++)

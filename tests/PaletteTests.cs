@@ -182,6 +182,10 @@ namespace AcheckPalette.Tests
             Cad.Until(() => Names(s).Length == 5, "the new report is listed");
             Assert.Equal(new[] { "Site Boundary   (not in total)|1,000.0|0.100", Rule, "Lot 1|600.0|0.060",
                 "Lot 3A|250.4|0.025", "Total of parts|850.4|0.085", Rule, "Difference|149.6|0.015" }, Rows(s));
+
+            // Saved in two writes 200 ms apart: the whole report is listed, not its first half.
+            Cad.SaveInTwoWrites(AcheckPaths.Report, Parcels);
+            Cad.Until(() => Names(s).SequenceEqual(Listed), "the whole report is listed");
         }
 
         [Fact]

@@ -114,6 +114,10 @@ namespace AcheckPalette.Tests
             Export(Square(5000));
             Cad.Until(() => Math.Abs(Extent(Cyan).Width - fit.Width) <= 1, "the far parcel is fitted");
             Assert.Equal(fit, Extent(Cyan));
+
+            // Saved in two writes 200 ms apart: the whole parcel is drawn, not the first half's points.
+            Cad.SaveInTwoWrites(AcheckPaths.Preview, Square(0));
+            Cad.Until(() => Extent(Cyan) == fit, "the whole parcel is drawn");
         }
 
         [Fact]
