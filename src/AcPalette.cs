@@ -4,11 +4,6 @@ using Autodesk.AutoCAD.Windows;
 using System;
 using System.IO;
 using System.Threading;
-using FileSystemWatcher = System.IO.FileSystemWatcher;
-using FileSystemEventHandler = System.IO.FileSystemEventHandler;
-using FileSystemEventArgs = System.IO.FileSystemEventArgs;
-using RenamedEventHandler = System.IO.RenamedEventHandler;
-using RenamedEventArgs = System.IO.RenamedEventArgs;
 
 namespace AcheckPalette
 {
