@@ -21,7 +21,7 @@ namespace AcheckPalette
         private const double M2_TO_HA = 0.0001;
 
         private bool _suppressBnd;
-        private FileSystemWatcher _w;
+        private FileSystemWatcher _watch;
         private Font _bold;
 
         private static string ReportPath
@@ -226,12 +226,12 @@ namespace AcheckPalette
             {
                 // OnHandleCreated can run again if the handle is recreated. This guard and the
                 // -=/+= pair at the Changed event stop handlers being added twice.
-                if (_w != null)
+                if (_watch != null)
                     return;
 
                 // Only the report file in AcheckPaths.Dir is watched. Renamed and Deleted events
                 // are not hooked, so a removed report keeps the last lists on screen.
-                _w = new FileSystemWatcher(AcheckPaths.Dir, Path.GetFileName(ReportPath))
+                _watch = new FileSystemWatcher(AcheckPaths.Dir, Path.GetFileName(ReportPath))
                 {
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite,
                     EnableRaisingEvents = true
@@ -253,8 +253,8 @@ namespace AcheckPalette
                     }
                 });
                 FileSystemEventHandler handler = (s, e) => _reload.Change(150, Timeout.Infinite);
-                _w.Changed += handler;
-                _w.Created += handler;
+                _watch.Changed += handler;
+                _watch.Created += handler;
             }
             catch (Exception ex)
             {
@@ -767,7 +767,7 @@ namespace AcheckPalette
             {
                 try
                 {
-                    _w?.Dispose();
+                    _watch?.Dispose();
                 }
                 catch
                 {
